@@ -44,6 +44,7 @@ public sealed class ItemDrop : MonoBehaviour {
 
   public sealed class ItemData {
     public SharedData m_shared = new();
+    public GameObject m_dropPrefab;
     public int m_stack = 1, m_quality = 1;
 
     public sealed class SharedData {
@@ -79,7 +80,7 @@ public sealed class Inventory {
     ItemDrop.ItemData last = null;
     while (stack > 0) {
       last = m_inventory.Find(i => i.m_shared == shared && i.m_stack < shared.m_maxStackSize);
-      if (last == null) m_inventory.Add(last = new ItemDrop.ItemData { m_shared = shared, m_stack = 0, m_quality = quality });
+      if (last == null) m_inventory.Add(last = new ItemDrop.ItemData { m_shared = shared, m_dropPrefab = prefab, m_stack = 0, m_quality = quality });
       int moved = Math.Min(stack, shared.m_maxStackSize - last.m_stack);
       last.m_stack += moved;
       stack -= moved;

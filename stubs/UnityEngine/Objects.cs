@@ -76,7 +76,8 @@ namespace UnityEngine {
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-    public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
+    public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
+    public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
 
     public T GetComponentInChildren<T>(bool includeInactive) {
       if (!includeInactive && !activeInHierarchy) return default;
