@@ -54,10 +54,10 @@ namespace BepInEx.Bootstrap {
   public static class Chainloader {
     public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
-    /// <summary>Creates each plugin on a GameObject of its own, after the plugins among these that it depends on.</summary>
+    /// <summary>Creates each type with [BepInPlugin] on a GameObject of its own, after the plugins among these that it depends on.</summary>
     public static void Start(IEnumerable<Type> plugins) {
       PluginInfos.Clear();
-      List<Type> waiting = plugins.ToList();
+      List<Type> waiting = plugins.Where(t => t.GetCustomAttribute<BepInPlugin>() != null).ToList();
       while (waiting.Count > 0) {
         Type next = waiting.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>().All(d => waiting.All(w => w.GetCustomAttribute<BepInPlugin>().GUID != d.DependencyGUID))) ?? waiting[0];
         waiting.Remove(next);

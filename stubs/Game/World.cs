@@ -141,7 +141,7 @@ public sealed class Hud : MonoBehaviour {
       icon.transform.SetParent(m_statusEffectListRoot, false);
       m_statusEffects.Add((RectTransform)icon.transform);
     }
-    for (int i = 0; i < m_statusEffects.Count; i++) m_statusEffects[i].anchoredPosition = new Vector2(-46f * i, 0f);
+    for (int i = 0; i < m_statusEffects.Count; i++) m_statusEffects[i].anchoredPosition = new Vector2(0f - 46f * i, 0f);
   }
 }
 
