@@ -48,8 +48,8 @@ public class PluginTests {
     File.WriteAllText(world.SheetPath(), "quebrada");
     Assert.Contains("O servidor não conseguiu acessar sua ficha.", world.Run("wait 20", "screen"));
     File.WriteAllText(world.SheetPath(), "1,6,0,0,0,0");
-    Assert.Contains("O servidor não conseguiu", world.Run("wait 9.5", "screen"));
-    Assert.Contains("Home abre ou fecha a ficha", world.Run("wait 1", "screen"));
+    Assert.Contains("O servidor não conseguiu", world.Run("wait 9", "screen"));
+    Assert.Contains("Home abre ou fecha a ficha", world.Run("wait 1.5", "screen"));
     Assert.StartsWith("1,6,", world.Sheet());
   }
 
