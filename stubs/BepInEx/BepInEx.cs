@@ -108,9 +108,10 @@ namespace BepInEx.Configuration {
 
     /// <summary>Takes the stored value where it parses, else the default, and writes the file back.</summary>
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
-      var entry = new ConfigEntry<T>(this, defaultValue) { Section = section, Key = key, Description = description };
+      T value = defaultValue;
       if (stored.TryGetValue(section + "." + key, out string text))
-        try { entry.Value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); } catch (FormatException) { } catch (ArgumentException) { }
+        try { value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); } catch (FormatException) { } catch (ArgumentException) { }
+      var entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = description };
       entries.Add(entry);
       Save();
       return entry;
