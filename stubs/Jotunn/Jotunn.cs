@@ -7,14 +7,12 @@ using UnityEngine;
 namespace Jotunn.Entities {
   public class CustomItem {
     public GameObject ItemPrefab { get; }
-    public ItemDrop ItemDrop { get; }
 
     /// <summary>A new prefab with its own copy of the base item's data.</summary>
     public CustomItem(string name, string basePrefabName) {
       ItemDrop source = ObjectDB.instance.GetItemPrefab(basePrefabName).GetComponent<ItemDrop>();
       ItemPrefab = new GameObject(name);
-      ItemDrop = ItemPrefab.AddComponent<ItemDrop>();
-      ItemDrop.m_itemData.m_shared = source.m_itemData.m_shared.Clone();
+      ItemPrefab.AddComponent<ItemDrop>().m_itemData.m_shared = source.m_itemData.m_shared.Clone();
     }
   }
 }

@@ -110,9 +110,7 @@ namespace UnityEngine.UI {
     public Type type;
   }
 
-  public sealed class RawImage : MaskableGraphic {
-    public Texture texture;
-  }
+  public sealed class RawImage : MaskableGraphic { }
 
   public sealed class Mask : MonoBehaviour {
     public bool showMaskGraphic = true;

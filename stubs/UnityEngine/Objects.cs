@@ -146,7 +146,6 @@ namespace UnityEngine {
     /// <summary>The pivot's place in the parent: the anchor point between the anchors plus anchoredPosition.</summary>
     public override Vector3 localPosition {
       get { Rect p = ParentRect; return p.min + Vector2.Scale(p.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot)) + anchoredPosition; }
-      set => anchoredPosition += (Vector2)(value - localPosition);
     }
 
     public Vector2 offsetMin {
