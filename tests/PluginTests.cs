@@ -45,9 +45,9 @@ public class PluginTests {
     world.Run("wait 1");
     Assert.StartsWith("1,6,", world.Sheet());
     ZoneSystem.instance.m_globalKeys.Clear();
-    File.WriteAllText(world.SheetPath(), "quebrada");
+    world.WriteSheet("quebrada");
     Assert.Contains("O servidor não conseguiu acessar sua ficha.", world.Run("wait 20", "screen"));
-    File.WriteAllText(world.SheetPath(), "1,6,0,0,0,0");
+    world.WriteSheet("1,6,0,0,0,0");
     Assert.Contains("O servidor não conseguiu", world.Run("wait 9", "screen"));
     Assert.Contains("Home abre ou fecha a ficha", world.Run("wait 1.5", "screen"));
     Assert.StartsWith("1,6,", world.Sheet());

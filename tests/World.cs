@@ -39,6 +39,11 @@ public sealed class World : IDisposable {
 
   public string ConfigFile => File.ReadAllText(Path.Combine(Config, "BepInEx", "config", "br.dalnetra.rpg.cfg"));
   public string SheetPath(string account = "local") => CharacterStore.PathFor(Path.Combine(Config, "BepInEx", "config", "ZendeTor", "fichas"), 0x5EED0000D41E, account, 123456789);
+  public void WriteSheet(string text) {
+    Directory.CreateDirectory(Path.GetDirectoryName(SheetPath()));
+    File.WriteAllText(SheetPath(), text);
+  }
+
   public string Sheet(string account = "local") => File.Exists(SheetPath(account)) ? File.ReadAllText(SheetPath(account)) : null;
 
   public void Dispose() {
