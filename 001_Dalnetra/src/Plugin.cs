@@ -704,8 +704,10 @@ namespace Dalnetra {
       if (meshEffect) { meshEffect.enabled = false; Destroy(meshEffect); }
       if (maskRect) {
         // The map and names return to their old parent and place before the mask is destroyed, or
-        // they would be destroyed with it.
+        // they would be destroyed with it. The mask goes last once the map is back, so it no longer
+        // counts ahead of the names' old index.
         if (mapRoot && mapGraphic) { mapGraphic.SetParent(mapRoot, false); mapGraphic.SetSiblingIndex(mapOrder); }
+        maskRect.SetAsLastSibling();
         if (mapRoot && namesRoot) { namesRoot.SetParent(mapRoot, false); namesRoot.SetSiblingIndex(namesOrder); }
         // Hidden now so it stops clipping this frame, ahead of the deferred Destroy.
         maskRect.gameObject.SetActive(false);

@@ -120,6 +120,7 @@ namespace UnityEngine {
       siblings.Insert(Math.Min(index, siblings.Count), this);
     }
 
+    public void SetAsLastSibling() => SetSiblingIndex(parent.childCount - 1);
     public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
     public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);
 
