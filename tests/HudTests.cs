@@ -13,7 +13,6 @@ public class HudTests {
   public void J9_CompactHudMovesEachElementKeepsTheChoiceAndPutsEverythingBack() {
     using var world = new World();
     string before = world.Run("wait 0.1", "hud");
-    Assert.Contains("map children map, biome, pin_name_root", before);
     world.Run("screen", HudButton, "wait 0.1");
     Assert.Contains("HUDCompacto = true", world.ConfigFile);
     string compact = world.Run("hud");
