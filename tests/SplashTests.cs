@@ -9,7 +9,7 @@ public class SplashTests {
   // The splash is built beside the tests' own configuration: tests/bin/<configuration>/net10.0.
   private static Process Start(string arguments) {
     string configuration = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)));
-    string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../002_DalnetraStartup/bin", configuration, "net48/DalnetraSplash.exe"));
+    string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../DalnetraSplash/bin", configuration, "net48/DalnetraSplash.exe"));
     return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { RedirectStandardInput = true })!;
   }
 
