@@ -1,12 +1,7 @@
-using System.Reflection.Emit;
-using BepInEx;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace Dalnetra {
   public sealed partial class Plugin {

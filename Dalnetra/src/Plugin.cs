@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using TMPro;

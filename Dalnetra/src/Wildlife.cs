@@ -1,9 +1,6 @@
 using System;
-using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Dalnetra
 {
