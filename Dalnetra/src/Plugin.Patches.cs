@@ -62,7 +62,7 @@ namespace Dalnetra {
           // in between is dropped without a reply.
           float nextRequest = 0f, nextTraining = 0f;
           peer.m_rpc.Register<int, int>(Request, (ZRpc rpc, int branch, int target) => {
-            bool practice = branch >= 1000;
+            bool practice = branch >= Progression.PracticeBranch;
             float now = Time.realtimeSinceStartup;
             if (!peer.IsReady() || now < (practice ? nextTraining : nextRequest)) return;
             if (practice) nextTraining = now + PracticeInterval; else nextRequest = now + .12f;
@@ -98,13 +98,13 @@ namespace Dalnetra {
         Progression action = Plugin.For(___m_player);
         // Only skills of the local player's class count. Practice never counts at level 11 or
         // while another request is pending.
-        if (action == null || factor <= 0f || !Progression.TrainsClass(action.Role, skillType) || action.Level == 11 || ___m_player.IsDead() || Plugin.Current.pending) return;
+        if (action == null || factor <= 0f || !Progression.TrainsClass(action.Role, skillType) || action.Level == Progression.MaxLevel || ___m_player.IsDead() || Plugin.Current.pending) return;
         float now = Time.realtimeSinceStartup;
         if (now < Plugin.Current.nextPractice) return;
         // 2.1 seconds is a little longer than the server's 2-second limit, so reports are not
         // dropped there for arriving early.
         Plugin.Current.nextPractice = now + PracticeInterval + .1f;
-        int branch = 1000 + (int)skillType;
+        int branch = Progression.PracticeBranch + (int)skillType;
         // Sends the experience the client currently knows as target. A host handles the report
         // directly.
         if (Plugin.Current.session.IsServer()) Plugin.Current.ReceivePractice(Plugin.Current.Handle("local", Plugin.Current.character, branch, action.Experience));

@@ -107,7 +107,7 @@ namespace Dalnetra {
       compact = Config.Bind("Interface", "HUDCompacto", false, "Compacta os indicadores de vida, poder e efeitos.");
       menuKey = Config.Bind("Interface", "Tecla", Key.Home, "Abrir a ficha de Dalnetra.");
       if (menuKey.Value == Key.F8) menuKey.Value = Key.Home;
-      Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += RegisterTrainingStaff;
+      PrefabManager.OnVanillaPrefabsAvailable += RegisterTrainingStaff;
       harmony.PatchAll(typeof(Plugin).Assembly);
       InstallNoticeLayout();
       Wildlife.Install(harmony, Logger);
@@ -115,7 +115,7 @@ namespace Dalnetra {
     }
 
     private void OnDestroy() {
-      Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= RegisterTrainingStaff;
+      PrefabManager.OnVanillaPrefabsAvailable -= RegisterTrainingStaff;
       // Releases the input block and puts the HUD back before the patches are removed.
       ShowPanel(false); RestoreHud();
       if (atlas) Destroy(atlas);
@@ -139,7 +139,7 @@ namespace Dalnetra {
     /// </summary>
     private string Handle(string account, long id, int branch, int target) {
       try {
-        int level = 3;
+        int level = Progression.InitialPoints;
         foreach (string key in BossKeys) if (ZoneSystem.instance.GetGlobalKey(key)) level++;
         string root = Path.Combine(Paths.ConfigPath, "ZendeTor", "fichas");
         string path = CharacterStore.PathFor(root, ZNet.instance.GetWorldUID(), account, id);
@@ -341,8 +341,8 @@ namespace Dalnetra {
       Matrix4x4 savedMatrix = GUI.matrix;
       GUI.matrix = Matrix4x4.TRS(new Vector3((Screen.width - WindowWidth * scale) / 2f, (Screen.height - height * scale) / 2f), Quaternion.identity, new Vector3(scale, scale, 1f));
       try {
-        Paint(new Rect(0, 0, 928f, height), Ink);
-        Paint(new Rect(0, 0, 928f, 2f), Gold);
+        Paint(new Rect(0, 0, WindowWidth, height), Ink);
+        Paint(new Rect(0, 0, WindowWidth, 2f), Gold);
         Text(new Rect(26f, 12f, 500f, 25f), "A R A N T E L", 14, Gold, TextAnchor.MiddleLeft, true);
         Text(new Rect(25f, 37f, 720f, 48f), state == null || state.Role == 0 ? "Escolha sua classe" : "Constelação de talentos", 31, Color.white, TextAnchor.MiddleLeft, true);
         if (Button(new Rect(818f, 25f, 84f, 32f), "Fechar")) ShowPanel(false);
@@ -365,7 +365,7 @@ namespace Dalnetra {
     private void DrawExperience(float x, float y, float width) {
       int level = state.Level;
       // At level 11 the bar is drawn full and the division below is skipped.
-      bool max = level == 11;
+      bool max = level == Progression.MaxLevel;
       int floor = Progression.Threshold(level);
       int progress = state.Experience - floor;
       int needed = Progression.Threshold(level + 1) - floor;

@@ -116,7 +116,7 @@ namespace Dalnetra
                 if (model.Ranks[column] > Limit(column)
                     || (model.Ranks[column] > 0 && !model.Unlocked(column)))
                     throw new InvalidDataException("Caminho de talento inválido.");
-            if (Array.Exists(model.Ranks, rank => rank < 0 || rank > 3)
+            if (Array.Exists(model.Ranks, rank => rank < 0 || rank > MaxRank)
                 || model.Available < 0 || (model.Role == 0 && model.Available != model.Budget))
                 throw new InvalidDataException("Distribuição de pontos inválida.");
             return model;
