@@ -133,17 +133,17 @@ namespace Dalnetra {
     };
 
     /// <summary>
-    /// Runs on the server or host for every request. The level passed on is 3 plus one for each
+    /// Runs on the server or host for every request. The budget passed on is 3 plus one for each
     /// boss key set in the world, so 3 with none and 10 with all seven. Any exception is logged and
     /// becomes an empty reply, which the client reads as a failed read.
     /// </summary>
     private string Handle(string account, long id, int branch, int target) {
       try {
-        int level = Progression.InitialPoints;
-        foreach (string key in BossKeys) if (ZoneSystem.instance.GetGlobalKey(key)) level++;
+        int budget = Progression.InitialPoints;
+        foreach (string key in BossKeys) if (ZoneSystem.instance.GetGlobalKey(key)) budget++;
         string root = Path.Combine(Paths.ConfigPath, "ZendeTor", "fichas");
         string path = CharacterStore.PathFor(root, ZNet.instance.GetWorldUID(), account, id);
-        return CharacterStore.Process(path, level, branch, target).Encode();
+        return CharacterStore.Process(path, budget, branch, target).Encode();
       } catch (Exception ex) { Logger.LogError("Erro ao acessar a ficha de Dalnetra: " + ex); return ""; }
     }
 
