@@ -81,10 +81,10 @@ namespace Dalnetra
         public bool Unlocked(int node)
         {
             if (node < 4) return true;
-            var column = node % 4;
-            if (node >= 16) return Ranks[12 + column] > 0;
-            if (node >= 12) return Ranks[4 + column] > 0 || Ranks[8 + column] > 0;
-            return Ranks[column] > 0;
+            var arm = node % 4;
+            if (node >= 16) return Ranks[12 + arm] > 0;
+            if (node >= 12) return Ranks[4 + arm] > 0 || Ranks[8 + arm] > 0;
+            return Ranks[arm] > 0;
         }
 
         public bool CanBuy(int node)
@@ -112,9 +112,9 @@ namespace Dalnetra
                 || (model.Role == 0 && model.Experience != 0))
                 throw new InvalidDataException("Experiência de classe inválida.");
             Array.Copy(n, 2, model.Ranks, 0, n.Length - (hasExperience ? 3 : 2));
-            for (var column = 0; column < model.Ranks.Length; column++)
-                if (model.Ranks[column] > Limit(column)
-                    || (model.Ranks[column] > 0 && !model.Unlocked(column)))
+            for (var node = 0; node < model.Ranks.Length; node++)
+                if (model.Ranks[node] > Limit(node)
+                    || (model.Ranks[node] > 0 && !model.Unlocked(node)))
                     throw new InvalidDataException("Caminho de talento inválido.");
             if (Array.Exists(model.Ranks, rank => rank < 0 || rank > MaxRank)
                 || model.Available < 0 || (model.Role == 0 && model.Available != model.Budget))
