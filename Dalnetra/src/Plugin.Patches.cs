@@ -95,10 +95,10 @@ namespace Dalnetra {
     [HarmonyPatch(typeof(Skills), "RaiseSkill")]
     private static class ClassPractice {
       private static void Postfix(Player ___m_player, Skills.SkillType skillType, float factor) {
-        Progression action = Plugin.For(___m_player);
+        Progression state = Plugin.For(___m_player);
         // Only skills of the local player's class count. Practice never counts at level 11 or
         // while another request is pending.
-        if (action == null || factor <= 0f || !Progression.TrainsClass(action.Role, skillType) || action.Level == Progression.MaxLevel || ___m_player.IsDead() || Plugin.Current.pending) return;
+        if (state == null || factor <= 0f || !Progression.TrainsClass(state.Role, skillType) || state.Level == Progression.MaxLevel || ___m_player.IsDead() || Plugin.Current.pending) return;
         float now = Time.realtimeSinceStartup;
         if (now < Plugin.Current.nextPractice) return;
         // 2.1 seconds is a little longer than the server's 2-second limit, so reports are not
@@ -107,10 +107,10 @@ namespace Dalnetra {
         int branch = Progression.PracticeBranch + (int)skillType;
         // Sends the experience the client currently knows as target. A host handles the report
         // directly.
-        if (Plugin.Current.session.IsServer()) Plugin.Current.ReceivePractice(Plugin.Current.Handle("local", Plugin.Current.character, branch, action.Experience));
+        if (Plugin.Current.session.IsServer()) Plugin.Current.ReceivePractice(Plugin.Current.Handle("local", Plugin.Current.character, branch, state.Experience));
         else {
           ZRpc rpc = Plugin.Current.session.GetServerRPC();
-          if (rpc != null) rpc.Invoke(Request, branch, action.Experience);
+          if (rpc != null) rpc.Invoke(Request, branch, state.Experience);
         }
       }
     }
@@ -245,7 +245,7 @@ namespace Dalnetra {
     }
 
     [HarmonyPatch(typeof(SEMan), "ModifySkillLevel")]
-    private static class Training {
+    private static class SkillLevels {
       private static void Postfix(Character ___m_character, Skills.SkillType skill, ref float level) {
         Progression state = Plugin.For(___m_character as Player);
         if (state == null) return;
