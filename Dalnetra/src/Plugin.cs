@@ -78,7 +78,7 @@ namespace Dalnetra {
     private int selectedRole, selectedNode;
     private Texture2D atlas, disc;
     private Texture2D chart;
-    private GUIStyle type;
+    private GUIStyle textStyle;
     private Hud scaledHud;
     private RectTransform hotbarRoot;
     private RectTransform mapRoot, maskRect, mapGraphic, namesRoot, messageRoot;
@@ -283,11 +283,11 @@ namespace Dalnetra {
     }
 
     private void Text(Rect r, string value, int size, Color color, TextAnchor align = TextAnchor.MiddleLeft, bool bold = false) {
-      type.fontSize = size;
-      type.alignment = align;
-      type.normal.textColor = color;
-      type.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
-      GUI.Label(r, value, type);
+      textStyle.fontSize = size;
+      textStyle.alignment = align;
+      textStyle.normal.textColor = color;
+      textStyle.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
+      GUI.Label(r, value, textStyle);
     }
 
     private bool Button(Rect r, string value, bool enabled = true) {
@@ -311,11 +311,11 @@ namespace Dalnetra {
       if (!Player.m_localPlayer || Application.isBatchMode) return;
       // The small experience strip shows only while the panel is closed, and for 5 seconds after
       // experience rises.
-      bool runtime = !open && state != null && state.Role != 0 && Time.unscaledTime < practiceVisibleUntil
+      bool showStrip = !open && state != null && state.Role != 0 && Time.unscaledTime < practiceVisibleUntil
           && Hud.instance && Hud.instance.IsVisible() && !Player.m_localPlayer.IsDead() && !Menu.IsVisible() && !InventoryGui.IsVisible();
-      if (!open && !runtime) return;
-      if (type == null) type = new GUIStyle(GUI.skin.label) { wordWrap = true, padding = new RectOffset(0, 0, 0, 0) };
-      if (runtime) {
+      if (!open && !showStrip) return;
+      if (textStyle == null) textStyle = new GUIStyle(GUI.skin.label) { wordWrap = true, padding = new RectOffset(0, 0, 0, 0) };
+      if (showStrip) {
         const float Width = 288f, Height = 39f, Top = 16f;
         // Scales with screen height against a 900-pixel baseline, e.g. 1.2 at 1080, kept within
         // 0.75–1.5.
@@ -642,13 +642,13 @@ namespace Dalnetra {
       // missing, nothing is patched.
       if (!Chainloader.PluginInfos.ContainsKey("com.meadworks.crucible.ui")) return;
       Type controls = AccessTools.TypeByName("ExtraPotions.Meadworks.Crucible.UI.KitNativeMenus");
-      Type notice = AccessTools.TypeByName("ExtraPotions.Meadworks.Crucible.UI.KitNativeNotices+NoticeWrapping");
-      if (controls == null || notice == null) return;
+      Type wrapping = AccessTools.TypeByName("ExtraPotions.Meadworks.Crucible.UI.KitNativeNotices+NoticeWrapping");
+      if (controls == null || wrapping == null) return;
       MethodInfo restore = AccessTools.Method(controls, "RestoreColumn");
       MethodInfo place = AccessTools.Method(controls, "PlaceRow");
       MethodInfo plate = AccessTools.Method(controls, "NoticePlate");
-      MethodInfo refresh = AccessTools.Method(notice, "Refresh");
-      if (restore == null || place == null || plate == null || refresh == null || AccessTools.Field(notice, "text") == null) return;
+      MethodInfo refresh = AccessTools.Method(wrapping, "Refresh");
+      if (restore == null || place == null || plate == null || refresh == null || AccessTools.Field(wrapping, "text") == null) return;
       // All three patches use this plugin's Harmony instance, so UnpatchSelf in OnDestroy removes
       // them too.
       releaseNoticeColumn = (Action)Delegate.CreateDelegate(typeof(Action), restore);
