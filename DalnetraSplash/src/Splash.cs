@@ -17,7 +17,7 @@ internal sealed class Splash : Form {
 	private readonly EventWaitHandle ready;
 	private readonly Stopwatch elapsed = Stopwatch.StartNew();
 	private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-	private readonly Bitmap logo;
+	private readonly Bitmap backdrop;
 	private volatile string status = "Iniciando BepInEx…";
 
 	private static readonly Color Brass = Color.FromArgb(0xDC, 0xC1, 0x8A);
@@ -32,7 +32,7 @@ internal sealed class Splash : Form {
 		this.ready = signal;
 		using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("fjord.jpg"))
 		using (var image = Image.FromStream(stream))
-			logo = new Bitmap(image);
+			backdrop = new Bitmap(image);
 		Text = "Dalnetra MMO"; BackColor = Forest; ClientSize = new Size(768, 432);
 		FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen; DoubleBuffered = true;
 		// A background thread, so a blocked read cannot keep the process alive after the form
@@ -46,8 +46,8 @@ internal sealed class Splash : Form {
 			GetWindowThreadProcessId(GetForegroundWindow(), out var pid);
 			// True only while the foreground window belongs to the game process, so the splash
 			// stays above the game but not above other programs.
-			var background = pid == (uint)game.Id;
-			if (TopMost != background) TopMost = background;
+			var gameInFront = pid == (uint)game.Id;
+			if (TopMost != gameInFront) TopMost = gameInFront;
 			Invalidate();
 		};
 		timer.Start();
@@ -89,7 +89,7 @@ internal sealed class Splash : Form {
 		var imageWidth = (int)(width * scale);
 		var imageHeight = (int)(height * scale);
 		graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-		graphics.DrawImage(logo, (width - imageWidth) / 2, (height - imageHeight) / 2, imageWidth, imageHeight);
+		graphics.DrawImage(backdrop, (width - imageWidth) / 2, (height - imageHeight) / 2, imageWidth, imageHeight);
 		var bottom = new Rectangle(0, height / 2, width, height - height / 2);
 		using (var fade = new LinearGradientBrush(bottom, Color.Transparent, Color.FromArgb(226, 4, 14, 19), 90f))
 			graphics.FillRectangle(fade, bottom);
@@ -119,7 +119,7 @@ internal sealed class Splash : Form {
 	}
 
 	protected override void Dispose(bool disposing) {
-		if (disposing) { timer.Dispose(); logo.Dispose(); }
+		if (disposing) { timer.Dispose(); backdrop.Dispose(); }
 		base.Dispose(disposing);
 	}
 
